@@ -1454,7 +1454,7 @@ namespace SourceCode.K2ROM
 					// is set. For the binary type, a value that is not a byte[] becomes null.
 					switch (m_Type) 
 					{
-						case DataType.TypeNumber:
+						case DataType.TypeLong:
 							m_Value = (long) Convert.ToInt64(value);
 							break;
 
@@ -1462,11 +1462,11 @@ namespace SourceCode.K2ROM
 							m_Value = (int)Convert.ToInt32(value);
 							break;
 
-						case DataType.TypeFloat:
+						case DataType.TypeDouble:
 							m_Value = (double)Convert.ToDouble(value);
 							break;
 
-						case DataType.TypeCurrency:
+						case DataType.TypeDecimal:
 							m_Value = (decimal) Convert.ToDecimal(value);
 							break;
 
@@ -1617,7 +1617,7 @@ namespace SourceCode.K2ROM
 		{
 			switch (m_Type) 
 			{
-				case DataType.TypeNumber:
+				case DataType.TypeLong:
 					m_Value = (long) K2Bytes.GetInt64(buf);
 					break;
 
@@ -1625,11 +1625,11 @@ namespace SourceCode.K2ROM
 					m_Value = (int) K2Bytes.GetInt32(buf);
 					break;
 
-				case DataType.TypeFloat:
+				case DataType.TypeDouble:
 					m_Value = (double) K2Bytes.GetDouble(buf);
 					break;
 
-				case DataType.TypeCurrency:
+				case DataType.TypeDecimal:
 					m_Value = (decimal) K2Bytes.GetDecimal(buf);
 					break;
 
@@ -1656,7 +1656,7 @@ namespace SourceCode.K2ROM
 		{
 			switch (m_Type) 
 			{
-				case DataType.TypeNumber:
+				case DataType.TypeLong:
 					m_Value = (long) ar.GetInt64();
 					break;
 
@@ -1664,11 +1664,11 @@ namespace SourceCode.K2ROM
 					m_Value = (int) ar.GetInt32();
 					break;
 
-				case DataType.TypeFloat:
+				case DataType.TypeDouble:
 					m_Value = (double) ar.GetDouble();
 					break;
 
-				case DataType.TypeCurrency:
+				case DataType.TypeDecimal:
 					m_Value = (decimal) ar.GetDecimal();
 					break;
 
@@ -1749,6 +1749,17 @@ namespace SourceCode.K2ROM
 						return (DataField)d.Current;
 					}
 					throw new Exception("Index out of range");
+				}
+		}
+
+		/// <summary>
+		/// Name based accessor for the data fields, ignoring case; an unknown name gives null.
+		/// </summary>
+		public DataField this[string Index] 
+		{
+			get 
+				{
+					return GetItem(Index);
 				}
 		}
 

@@ -191,6 +191,35 @@ public class WorklistCriteria
 }
 
 /// <summary>
+/// The field a filter or sort names; a data field also names the field in SubField.
+/// </summary>
+public enum WCField
+{
+    /// <summary>ProcessFolio</summary>
+    ProcessFolio = 0,
+    /// <summary>ProcessFullName</summary>
+    ProcessFullName = 1,
+    /// <summary>ProcessPriority</summary>
+    ProcessPriority = 2,
+    /// <summary>ProcessStartDate</summary>
+    ProcessStartDate = 3,
+    /// <summary>ProcessData</summary>
+    ProcessData = 4,
+    /// <summary>ActivityName</summary>
+    ActivityName = 5,
+    /// <summary>ActivityPriority</summary>
+    ActivityPriority = 6,
+    /// <summary>ActivityStartDate</summary>
+    ActivityStartDate = 7,
+    /// <summary>ActivityData</summary>
+    ActivityData = 8,
+    /// <summary>EventName</summary>
+    EventName = 9,
+    /// <summary>WorklistItemStatus</summary>
+    WorklistItemStatus = 10
+}
+
+/// <summary>
 /// Summary description for WCLogical.
 /// </summary>
 public enum WCLogical
