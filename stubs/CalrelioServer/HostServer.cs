@@ -160,12 +160,13 @@ public class HostServer
             foreach (string part in conStr.Split(';'))
                 if (part.Trim().StartsWith("User=", StringComparison.OrdinalIgnoreCase))
                     name = part.Trim().Substring(5);
-            Found(FindUser(name), "User " + name);
         }
+        XmlElement e = FindUser(name);
+        if (auth == K2CSC.AuthType.External)
+            Found(e, "User " + name);
         User u = new User();
         u.m_Name = name;
         u.m_FQN = auth + ":" + name;
-        XmlElement e = FindUser(name);
         if (e != null)
         {
             u.m_Descr = e.GetAttribute("Description");
@@ -320,6 +321,11 @@ public class HostServer
             "Process " + name + (version == 0 ? "" : " version " + version));
     }
 
+    Definition FindDefinition(int id)
+    {
+        return Found(m_Definitions.Cast<Definition>().FirstOrDefault(d => d.m_ID == id), "Process " + id);
+    }
+
     /// <summary>
     /// A process instance of the definition with its fields' default values. ID 0 is a new
     /// instance, whose fields have ID 0 too and are found by the process ID and their names.
@@ -381,7 +387,7 @@ public class HostServer
         ProcessInstance posted = new ProcessInstance(null);
         posted.Load(req);
         Instance inst = new Instance();
-        inst.m_Definition = Found(m_Definitions.Cast<Definition>().FirstOrDefault(d => d.m_ID == posted.m_ProcID), "Process " + posted.m_ProcID);
+        inst.m_Definition = FindDefinition(posted.m_ProcID);
         inst.m_ProcInst = Build(inst.m_Definition, m_Instances.Count + 1, originator);
         Apply(posted, inst);
         inst.m_ProcInst.m_StartDate = DateTime.Now;
@@ -692,8 +698,7 @@ public class HostServer
         else
         {
             bool data = req.GetBool();
-            int procID = req.GetInt32();
-            ProcessInstance pi = Build(Found(m_Definitions.Cast<Definition>().FirstOrDefault(d => d.m_ID == procID), "Process " + procID), 0, null);
+            ProcessInstance pi = Build(FindDefinition(req.GetInt32()), 0, null);
             string name = req.GetString();
             field = data ? (object)Found(pi.m_DataFields.GetItem(name), "Data field " + name) : Found(pi.m_XmlFields.GetItem(name), "XML field " + name);
         }
