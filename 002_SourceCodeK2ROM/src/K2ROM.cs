@@ -210,7 +210,7 @@ namespace SourceCode.K2ROM
 			ar.Update();
       
 			ArchiveX res = this.CallFunction(ar);
-			wli = new WorklistItem(this, null);
+			wli = new WorklistItem(this, new Worklist(this, Platform, null));
 			wli.Load(res);
 			return wli;
 		}
@@ -1196,9 +1196,6 @@ namespace SourceCode.K2ROM
 			ar.AddVersion(m_Connection.Version);
 			ar.AddString("OpenWorklistItem");
 			ar.AddString(m_SerialNumber);
-			// This requires the item to belong to a worklist. Items created by
-			// Connection.OpenWorklistItem have no worklist and would throw NullReferenceException
-			// here.
 			ar.AddString(m_Worklist.m_Platform);
 			ar.AddBool(Alloc);
 			ar.AddBool(IgnoreStatus);
@@ -1607,10 +1604,9 @@ namespace SourceCode.K2ROM
 			}
 			else 
 			{
-				// m_Loaded is not set on either branch of this method, so a later read of Value
-				// calls LoadValue again.
 				this.m_Value = res.GetString();
 			}
+			m_Loaded = true;
 		}
 
 		internal void LoadValueFromBytes(byte[] buf) 

@@ -227,14 +227,14 @@ public class HostServer
             {
                 WorklistItem posted = new WorklistItem(null, null);
                 posted.Load(req);
-                Finish(posted.m_ID, posted.m_ProcInst, posted.m_ActInstDest, req);
+                Finish(posted.m_ID, posted.m_ProcInst, posted.m_ActInstDest, posted.m_EventInst, req);
                 break;
             }
             case "FinishServerItem":
             {
                 ServerItem posted = new ServerItem(null);
                 posted.Load(req);
-                Finish(posted.m_ID, posted.m_ProcInst, posted.m_ActInstDest, req);
+                Finish(posted.m_ID, posted.m_ProcInst, posted.m_ActInstDest, posted.m_EventInst, req);
                 break;
             }
             case "RedirectWorklistItem":
@@ -401,12 +401,14 @@ public class HostServer
     }
 
     /// <summary>
-    /// Takes the folio, priority and fields of a process instance that a client sent.
+    /// Takes the folio, priority, expected duration and fields of a process instance that a
+    /// client sent.
     /// </summary>
     void Apply(ProcessInstance posted, Instance inst)
     {
         inst.m_ProcInst.m_Folio = posted.m_Folio;
         inst.m_ProcInst.m_Priority = posted.m_Priority;
+        inst.m_ProcInst.m_ExpectedDuration = posted.m_ExpectedDuration;
         Apply(posted.m_DataFields, posted.m_XmlFields, inst.m_ProcInst.m_DataFields, inst.m_ProcInst.m_XmlFields);
         if (inst.m_Item != null)
             inst.m_Item.m_RowVersion = ++m_RowVersion;
@@ -666,13 +668,17 @@ public class HostServer
     }
 
     /// <summary>
-    /// Saves the fields of an item that a client sent; then Sync, and whether to finish it and
-    /// move its instance on to the next activity.
+    /// Saves the fields, priorities and expected durations of an item that a client sent; then
+    /// Sync, and whether to finish it and move its instance on to the next activity.
     /// </summary>
-    void Finish(int id, ProcessInstance pi, ActivityInstanceDestination act, ArchiveX req)
+    void Finish(int id, ProcessInstance pi, ActivityInstanceDestination act, EventInstance ev, ArchiveX req)
     {
         Item it = FindItem(id);
         Apply(pi, it.m_Instance);
+        it.m_Item.m_ActInstDest.m_Priority = act.m_Priority;
+        it.m_Item.m_ActInstDest.m_ExpectedDuration = act.m_ExpectedDuration;
+        it.m_Item.m_EventInst.m_Priority = ev.m_Priority;
+        it.m_Item.m_EventInst.m_ExpectedDuration = ev.m_ExpectedDuration;
         Apply(act.m_DataFields, act.m_XmlFields, it.m_Item.m_ActInstDest.m_DataFields, it.m_Item.m_ActInstDest.m_XmlFields);
         req.GetBool();
         if (req.GetBool())

@@ -87,8 +87,11 @@ namespace K2ROM.Tests
             Assert.Equal("F1", opened.Folio);
             Assert.Equal(42, opened.DataFields["Amount"].Value);
             opened.DataFields["Note"].Value = "rush";
+            opened.ExpectedDuration = 48;
             opened.Update();
-            Assert.Equal("rush", con.OpenProcessInstance(pi.ID).DataFields["Note"].Value);
+            opened = con.OpenProcessInstance(pi.ID);
+            Assert.Equal("rush", opened.DataFields["Note"].Value);
+            Assert.Equal(48, opened.ExpectedDuration);
             Assert.Equal("Approve", con.ViewProcessInstance(pi.ID));
         }
 
@@ -123,6 +126,11 @@ namespace K2ROM.Tests
                 Assert.Equal(values[i], opened.DataFields[types[i]].Value);
                 Assert.Equal(values[i], opened.DataFields["OnDemand" + types[i]].Value);
             }
+
+            // Once fetched, they are not asked for again.
+            con.Close();
+            for (int i = 0; i < types.Length; i++)
+                Assert.Equal(values[i], opened.DataFields["OnDemand" + types[i]].Value);
         }
     }
 }

@@ -63,6 +63,7 @@ namespace K2ROM.Tests
             Assert.Equal("Approve", listed.EventInstance.Name);
 
             WorklistItem item = clerk.OpenWorklistItem(serial, "ASP");
+            item.Open();
             Assert.Equal("Approve", item.ActivityInstanceDestination.Name);
             Assert.Equal(10, item.ProcessInstance.DataFields["Amount"].Value);
             Assert.NotNull(item.ActivityInstanceDestination.DataFields["Comment"]);
@@ -81,9 +82,11 @@ namespace K2ROM.Tests
             WorklistItem item = clerk.OpenWorklistItem(pi.ID + "_1", "ASP");
             item.ActivityInstanceDestination.DataFields["Comment"].Value = "checked";
             item.ProcessInstance.DataFields["Amount"].Value = 11;
+            item.ActivityInstanceDestination.Priority = 7;
             item.Update();
             item = clerk.OpenWorklistItem(pi.ID + "_1", "ASP");
             Assert.Equal("checked", item.ActivityInstanceDestination.DataFields["Comment"].Value);
+            Assert.Equal(7, item.ActivityInstanceDestination.Priority);
             Assert.Equal(11, item.ProcessInstance.DataFields["Amount"].Value);
 
             item.Finish();
