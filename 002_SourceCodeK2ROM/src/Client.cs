@@ -70,9 +70,13 @@ internal class Client
         return res;
     }
 
+    /// <summary>
+    /// Closes the link; a client whose Connect never reached the server has nothing to close.
+    /// </summary>
     internal void Close()
     {
-        m_Socket.Close();
+        if (m_Socket != null)
+            m_Socket.Close();
     }
 
     /// <summary>

@@ -961,6 +961,7 @@ namespace SourceCode.K2ROM
 			// The items must be read before the deleted-ID list and the new markers, because that
 			// is their order in the response.
 			wl.Load(res);
+			this.m_TotalCount = wl.m_TotalCount;
 
 			if (m_Connection.Version > 0) 
 			{

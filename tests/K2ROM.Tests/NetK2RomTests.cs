@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Net.NetworkInformation;
 using CSharp_NetK2Rom;
 using SourceCode.K2ROM;
 using Xunit;
@@ -31,11 +33,23 @@ namespace K2ROM.Tests
             return rom;
         }
 
+        /// <summary>
+        /// The client ends of the connections to the server that are still open.
+        /// </summary>
+        int OpenConnections()
+        {
+            int port = int.Parse(m_Server.Split(':')[1]);
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
+        }
+
         [Fact]
         public void CreateProcessStartsAnInstanceWithTheFields()
         {
             NetK2Rom rom = Rom("Amount,Note,", "12,hello,");
+            int open = OpenConnections();
             Assert.True(rom.CreateProcess());
+            Assert.Equal(open, OpenConnections());
             WorklistItem item = m_Os.OpenWorklist("ASP")[0];
             Assert.Equal(item.Data, rom.Data);
             Assert.StartsWith("approve.asp?SN=", rom.Data);
@@ -47,8 +61,13 @@ namespace K2ROM.Tests
         [Fact]
         public void CreateProcessReturnsFalseOnAnUnknownField()
         {
+            int open = OpenConnections();
             Assert.False(Rom("Amount,Missing,", "12,x,").CreateProcess());
+            Assert.Equal(open, OpenConnections());
             Assert.Equal(0, m_Os.OpenWorklist("ASP").Count);
+            NetK2Rom down = Rom("Amount,", "12,");
+            down.Server = "127.0.0.1:1";
+            Assert.False(down.CreateProcess());
         }
     }
 }

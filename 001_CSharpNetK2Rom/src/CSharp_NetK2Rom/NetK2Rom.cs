@@ -68,6 +68,10 @@ namespace CSharp_NetK2Rom
             {
                 result= false;
             }
+            finally
+            {
+                k2Connection.Close();
+            }
             return result;
  
         }
